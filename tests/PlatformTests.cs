@@ -1,6 +1,5 @@
 using Ro3.Launcher.Platform;
 using RO3.Recovery.Region;
-using Xunit;
 
 // Several tests point the process-wide region or cache at their own files.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

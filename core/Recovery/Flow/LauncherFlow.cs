@@ -1,0 +1,63 @@
+using RO3.Recovery.Engine;
+
+namespace RO3.Recovery.Flow;
+
+public enum LauncherFlowAction
+{
+    RefreshRelease,
+    InstallAndVerify,
+    UpdateAndVerify,
+    VerifyExistingClient,
+    VerifyInstalledClient,
+    SelfUpdate,
+}
+
+/// <summary>
+/// Runs the engine's actions off the UI thread and starts the game through the host. A failure
+/// ends in the snapshot's <c>Failed</c> stage, not in an exception.
+/// </summary>
+public sealed class LauncherFlow
+{
+    private readonly RecoveryLauncherCoordinator _coordinator;
+    private readonly ILauncherFlowHost _host;
+    private readonly string _gameDirectory;
+    private Func<Task>? _lastFailed;
+
+    public LauncherFlow(RecoveryLauncherCoordinator coordinator, ILauncherFlowHost host, string gameDirectory)
+    {
+        _coordinator = coordinator;
+        _host = host;
+        _gameDirectory = gameDirectory;
+    }
+
+    public Task RunActionAsync(LauncherFlowAction action) => RunAsync(action switch
+    {
+        LauncherFlowAction.InstallAndVerify => () => _coordinator.InstallAsync(update: false, CancellationToken.None),
+        LauncherFlowAction.UpdateAndVerify => () => _coordinator.InstallAsync(update: true, CancellationToken.None),
+        LauncherFlowAction.VerifyExistingClient => () => _coordinator.AdoptAsync(CancellationToken.None),
+        LauncherFlowAction.VerifyInstalledClient => () => Task.Run(_coordinator.VerifyInstalled),
+        LauncherFlowAction.SelfUpdate => () => _coordinator.SelfUpdateAsync(CancellationToken.None),
+        _ => () => _coordinator.RefreshReleaseAsync(CancellationToken.None),
+    });
+
+    public Task RequestManualRepairAsync() => RunAsync(() => _coordinator.RepairAsync(CancellationToken.None));
+
+    /// <summary>Runs the last failed action again, else resolves the release.</summary>
+    public Task RetryAsync() => _lastFailed is { } failed ? RunAsync(failed) : RunActionAsync(LauncherFlowAction.RefreshRelease);
+
+    /// <summary>Resolves the release; at Ready the session is verified fast, else in full.</summary>
+    public async Task RefreshReleaseAsync()
+    {
+        await RunActionAsync(LauncherFlowAction.RefreshRelease).ConfigureAwait(false);
+        if (_coordinator.Snapshot.Stage == "Ready" && !_coordinator.TryFastVerifyInstalledSession())
+        {
+            await RunActionAsync(LauncherFlowAction.VerifyInstalledClient).ConfigureAwait(false);
+        }
+    }
+
+    private async Task RunAsync(Func<Task> action)
+    {
+        await Task.Run(action).ConfigureAwait(false);
+        _lastFailed = _coordinator.Snapshot.Stage == "Failed" ? action : null;
+    }
+}
