@@ -1,3 +1,4 @@
+using RO3.Recovery.Origins;
 using RO3.Recovery.Region;
 
 namespace RO3.Recovery.Flow;
@@ -21,6 +22,10 @@ public static class FlowBootstrap
             launcherVersion,
             launcherExePath,
             directory);
+        string server = ConfigText.Get(config, "HTTPServer")!;
+        RecoveryOriginState.Current = new RecoveryOriginState(
+            ConfigText.Get(config, "AuthDomain"),
+            Uri.TryCreate(server, UriKind.Absolute, out var origin) ? origin.GetLeftPart(UriPartial.Authority) : null);
         return new FlowBootstrapResult(coordinator, directory);
     }
 }

@@ -1,4 +1,4 @@
-using RO3.Recovery.Engine;
+using RO3.Recovery.Install;
 
 namespace RO3.Recovery.Flow;
 
@@ -54,6 +54,63 @@ public sealed class LauncherFlow
             await RunActionAsync(LauncherFlowAction.VerifyInstalledClient).ConfigureAwait(false);
         }
     }
+
+    /// <summary>
+    /// Starts the installed client through the host (only at Ready and verified) and watches it
+    /// for a few seconds: a non-zero early exit is a failure; otherwise the launcher steps aside.
+    /// </summary>
+    public async Task PlayAsync()
+    {
+        if (_coordinator.Snapshot.Stage != "Ready" || !_coordinator.IsCurrentSessionVerified)
+        {
+            return;
+        }
+        IDisposable? game;
+        try
+        {
+            string executable = Path.Combine(_gameDirectory, RecoveryTransaction.ReadInstalledState(_gameDirectory).Executable);
+            if (_host is IPreLaunchFlowHost preLaunch)
+            {
+                await preLaunch.PrepareLaunchAsync(_gameDirectory, CancellationToken.None).ConfigureAwait(false);
+            }
+            game = _host.StartGameProcess(executable, _gameDirectory);
+        }
+        catch (InvalidOperationException refusal)
+        {
+            _coordinator.Fail(refusal.Message);
+            return;
+        }
+        if (game is null)
+        {
+            _coordinator.Fail("game_start_failed");
+            return;
+        }
+        if (_host is IResidentLauncherFlowHost resident && resident.TryRetainGameProcess(game))
+        {
+            return;
+        }
+        if (game is ILaunchedGameProcess watched)
+        {
+            for (int waited = 0; waited < EarlyExitWatchMilliseconds && !watched.HasExited; waited += 250)
+            {
+                await Task.Delay(250).ConfigureAwait(false);
+            }
+            if (watched.HasExited && watched.ExitCode != 0)
+            {
+                int code = watched.ExitCode;
+                game.Dispose();
+                _coordinator.Fail("game_exited:" + code);
+                return;
+            }
+        }
+        game.Dispose();
+        if (_host is ISharedInstanceLockProbe probe && probe.IsSharedInstanceLockHeld())
+        {
+            _host.Exit();
+        }
+    }
+
+    private const int EarlyExitWatchMilliseconds = 5000;
 
     private async Task RunAsync(Func<Task> action)
     {
