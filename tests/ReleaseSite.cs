@@ -67,7 +67,7 @@ internal sealed class ReleaseSite : IDisposable
         return (coordinator, flow);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
