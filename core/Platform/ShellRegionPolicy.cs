@@ -1,3 +1,4 @@
+using Ro3.Launcher.Platform.Notices;
 using RO3.Recovery.Region;
 
 namespace Ro3.Launcher.Platform;
@@ -54,4 +55,8 @@ public static class ShellRegionPolicy
     public static bool ShowsNoticesLeadDivider => IsNa;
 
     public static double PrimaryActionLabelFontSize(bool maintenance) => maintenance ? 22 : 20;
+
+    /// <summary>The feed's register link when it is an absolute https address.</summary>
+    public static string? RegisterUrlFor(LauncherLinks links)
+        => Uri.TryCreate(links.Register, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps ? links.Register : null;
 }
