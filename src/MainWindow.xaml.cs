@@ -314,7 +314,8 @@ namespace Ro3.Launcher
                 var bootstrapResult = FlowBootstrap.CreateConfigured(
                     exePath,
                     launcherVersion,
-                    new RecoveryLauncherCoordinator());
+                    new RecoveryLauncherCoordinator(),
+                    _managedClientPath);
                 FlushStartupEvents();
                 if (cdnHostMigrated)
                 {
@@ -1354,13 +1355,13 @@ namespace Ro3.Launcher
             {
                 case "Play":
                     return RunGuardedAsync(() => _flow!.PlayAsync());
-                case "Install":
+                case "Download":
                     return RunGuardedAsync(() => _flow!.RunActionAsync(LauncherFlowAction.InstallAndVerify));
-                case "Update":
+                case "Retry":
                     return RunGuardedAsync(() => _flow!.RunActionAsync(LauncherFlowAction.UpdateAndVerify));
-                case "VerifyExistingClient":
+                case "Verify":
                     return RunGuardedAsync(() => _flow!.RunActionAsync(LauncherFlowAction.VerifyExistingClient));
-                case "SelfUpdate":
+                case "UpdateLauncher":
                     return RunGuardedAsync(() => _flow!.RunActionAsync(LauncherFlowAction.SelfUpdate));
             }
             return Task.CompletedTask;

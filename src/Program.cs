@@ -24,6 +24,12 @@ public static class Program
     public static int Main(string[] args)
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        if (RO3.Recovery.Region.RegionProfile.Current.IsAsia)
+        {
+            if (AsiaElevation.RelaunchElevatedIfNeeded(args))
+                return 0;
+            args = AsiaElevation.StripMarker(args);
+        }
         var mainExePath = Environment.GetCommandLineArgs().Length != 0
             ? Environment.GetCommandLineArgs()[0]
             : string.Empty;
