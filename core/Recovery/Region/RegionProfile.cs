@@ -32,7 +32,6 @@ public sealed class RegionProfile
 
     internal string ReleaseServer => IsAsia ? "https://patch.asia.example/" : "https://patch.na.example/";
     internal string NoticesUrl => ReleaseServer + "notices.json";
-    internal string SelfUpdateBase => ReleaseServer + "launcher/";
     internal string LegacyReleaseHost => IsAsia ? "legacy-patch.asia.example" : "legacy-patch.na.example";
     internal string? LegacySelfUpdateHost => IsAsia ? null : "legacy-update.na.example";
     internal IReadOnlyList<string> RetiredHosts => IsAsia ? ["retired.asia.example"] : [];
