@@ -35,7 +35,11 @@ public sealed class LauncherFlow
         LauncherFlowAction.InstallAndVerify => () => _coordinator.InstallAsync(update: false, CancellationToken.None),
         LauncherFlowAction.UpdateAndVerify => () => _coordinator.InstallAsync(update: true, CancellationToken.None),
         LauncherFlowAction.VerifyExistingClient => () => _coordinator.AdoptAsync(CancellationToken.None),
-        LauncherFlowAction.VerifyInstalledClient => () => Task.Run(_coordinator.VerifyInstalled),
+        LauncherFlowAction.VerifyInstalledClient => () =>
+        {
+            _coordinator.VerifyInstalled();
+            return Task.CompletedTask;
+        },
         LauncherFlowAction.SelfUpdate => () => _coordinator.SelfUpdateAsync(CancellationToken.None),
         _ => () => _coordinator.RefreshReleaseAsync(CancellationToken.None),
     });
