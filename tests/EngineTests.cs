@@ -108,6 +108,17 @@ public sealed class EngineTests
         site.Start();
         await flow.RetryAsync();
         Assert.Equal("ReadyToInstall", coordinator.Snapshot.Stage);
+
+        // Installed before the server went down: the Retry that resolves to Ready verifies too.
+        await flow.RunActionAsync(LauncherFlowAction.InstallAndVerify);
+        site.Stop();
+        (coordinator, flow) = site.Flow();
+        await flow.RunActionAsync(LauncherFlowAction.RefreshRelease);
+        Assert.Equal("release_unreachable", coordinator.Snapshot.ErrorCode);
+        site.Start();
+        await flow.RetryAsync();
+        Assert.Equal("Ready", coordinator.Snapshot.Stage);
+        Assert.True(coordinator.IsCurrentSessionVerified);
     }
 
     [Fact]

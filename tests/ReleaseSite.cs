@@ -35,6 +35,8 @@ internal sealed class ReleaseSite : IDisposable
 
     public void Start() => _server = new StandInServer(Dir.File("server"), Port);
 
+    public void Stop() => _server?.Dispose();
+
     public void Serve(string path, string content)
     {
         string file = Dir.File("server/client/" + path);

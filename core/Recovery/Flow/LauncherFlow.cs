@@ -46,14 +46,23 @@ public sealed class LauncherFlow
 
     public Task RequestManualRepairAsync() => RunAsync(() => _coordinator.RepairAsync(CancellationToken.None));
 
-    /// <summary>Runs the last failed action again, else resolves the release.</summary>
-    public Task RetryAsync() => _lastFailed is { } failed ? RunAsync(failed) : RunActionAsync(LauncherFlowAction.RefreshRelease);
+    /// <summary>Runs the last failed action again, else resolves the release; then verifies as a refresh does.</summary>
+    public async Task RetryAsync()
+    {
+        await (_lastFailed is { } failed ? RunAsync(failed) : RunActionAsync(LauncherFlowAction.RefreshRelease)).ConfigureAwait(false);
+        await VerifyWhenReadyAsync().ConfigureAwait(false);
+    }
 
     /// <summary>Resolves the release; at Ready the session is verified fast, else in full.</summary>
     public async Task RefreshReleaseAsync()
     {
         await RunActionAsync(LauncherFlowAction.RefreshRelease).ConfigureAwait(false);
-        if (_coordinator.Snapshot.Stage == "Ready" && !_coordinator.TryFastVerifyInstalledSession())
+        await VerifyWhenReadyAsync().ConfigureAwait(false);
+    }
+
+    private async Task VerifyWhenReadyAsync()
+    {
+        if (_coordinator.Snapshot.Stage == "Ready" && !_coordinator.IsCurrentSessionVerified && !_coordinator.TryFastVerifyInstalledSession())
         {
             await RunActionAsync(LauncherFlowAction.VerifyInstalledClient).ConfigureAwait(false);
         }
