@@ -768,8 +768,8 @@ namespace Ro3.Launcher
             }
             for (int index = 0; index < dots.Count; index++)
             {
-                // Tag is set as a string, presumably for the BannerDotButton style, which is not
-                // shown here.
+                // Tag is set as a string for the BannerDotButton style's trigger, which fills the
+                // current dot brighter.
                 dots[index].Tag = index == _bannerIndex ? "True" : "False";
             }
         }

@@ -127,6 +127,10 @@ public sealed class NoticesTests : IDisposable
         Assert.Equal(new CommunityLink("www.ro3.example", "https://www.ro3.example/home", true), links.Website);
         Assert.Equal("https://discord.example/ro3", links.Discord.Url);
         Assert.False(links.YouTube.Visible);
+        // The window fills the footer once its applied signature (null at first) differs.
+        var none = new LauncherLinks(null, null, null, null, null);
+        Assert.NotNull(none.Signature);
+        Assert.NotEqual(none.Signature, (none with { Discord = "https://discord.example/ro3" }).Signature);
     }
 
     public NoticesTests() => Directory.CreateDirectory(Path.GetDirectoryName(Cache)!);

@@ -26,6 +26,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
     private bool _sessionVerified;
     private QueueStatus? _queueStatus;
     private System.Collections.Generic.IReadOnlyList<NoticeCard>? _notices;
+    private IReadOnlyList<LanguageItem>? _languageItems;
     private System.Collections.Generic.IReadOnlyList<BannerCard>? _banners;
     private string? _bannerSignature;
     // The operator-maintained feed. The baked copy stands by for an absent or damaged
@@ -276,13 +277,17 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
     {
         get
         {
-            var current = Language;
-            var items = new System.Collections.Generic.List<LanguageItem>();
-            foreach (var name in ShellRegionPolicy.LanguageDisplayNames)
+            if (_languageItems is null)
             {
-                items.Add(new LanguageItem(name, ShellRegionPolicy.LanguageBadge(name), string.Equals(name, current, StringComparison.Ordinal)));
+                var current = Language;
+                var items = new System.Collections.Generic.List<LanguageItem>();
+                foreach (var name in ShellRegionPolicy.LanguageDisplayNames)
+                {
+                    items.Add(new LanguageItem(name, ShellRegionPolicy.LanguageBadge(name), string.Equals(name, current, StringComparison.Ordinal)));
+                }
+                _languageItems = items;
             }
-            return items;
+            return _languageItems;
         }
     }
     public bool LanguageMenuOpen { get; private set; }
@@ -299,6 +304,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
         {
             // The items are rebuilt on opening, so the current mark follows a language chosen
             // since the menu was last shown.
+            _languageItems = null;
             Raise(nameof(LanguageItems));
         }
     }
@@ -624,6 +630,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
     {
         // Notices are rebuilt on next read in the new language.
         _notices = null;
+        _languageItems = null;
         // Banners are left standing: they are banner art, not language-bound copy.
         Raise(null);
     }

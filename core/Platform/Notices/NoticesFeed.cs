@@ -19,14 +19,7 @@ public sealed record MaintenanceWindow(DateTimeOffset Start, DateTimeOffset End)
 /// <summary>The feed's links; <see cref="Signature"/> changes whenever one of them does.</summary>
 public sealed record LauncherLinks(string? Website, string? Discord, string? Facebook, string? YouTube, string? Register)
 {
-    public string? Signature
-    {
-        get
-        {
-            string?[] all = [Website, Discord, Facebook, YouTube, Register];
-            return all.All(string.IsNullOrEmpty) ? null : string.Join("\n", all);
-        }
-    }
+    public string Signature => string.Join("\n", Website, Discord, Facebook, YouTube, Register);
 }
 
 /// <summary>
