@@ -154,7 +154,8 @@ public sealed class AsiaTests : IDisposable
 
         foreach (var (script, outcome) in new[]
         {
-            ("echo starting\necho READY\nexec sleep 30", "asia_shield_on"),
+            // Past READY it writes more than a pipe holds; it gets on only while its output is read.
+            ("echo starting\necho READY\nhead -c 1000000 /dev/zero\ntouch \"$2/drained\"\nexec sleep 30", "asia_shield_on"),
             ("echo nope", "asia_protection_starting:exited"),
             ("exec sleep 30", "asia_protection_starting:timeout"),
         })
@@ -166,6 +167,7 @@ public sealed class AsiaTests : IDisposable
             try
             {
                 Assert.Equal(outcome, supervisor.Start().LogLine);
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(Root, "drained")), 5000));
             }
             catch (InvalidOperationException refusal)
             {
@@ -215,6 +217,13 @@ public sealed class AsiaTests : IDisposable
         Assert.Equal(new EnrollmentDecision(false, "already_enrolled"), EnrollmentPolicy.Decide(identity, "k1", now, "http://a"));
         Assert.Equal(new EnrollmentDecision(true, "kid_rotated"), EnrollmentPolicy.Decide(identity, "k2", now, "http://a"));
         Assert.Equal(new EnrollmentDecision(true, "origin_changed"), EnrollmentPolicy.Decide(identity, "k1", now, "http://b"));
+
+        // That attempt at the new origin failed: it is tried again once its back-off has passed.
+        identity.LastEnrollmentAttemptUtc = now;
+        identity.LastEnrollmentError = "network";
+        identity.LastEnrollmentOrigin = "http://b";
+        Assert.Equal("backoff", EnrollmentPolicy.Decide(identity, "k1", now, "http://b").Reason);
+        Assert.Equal(new EnrollmentDecision(true, "origin_changed"), EnrollmentPolicy.Decide(identity, "k1", now.AddDays(1), "http://b"));
     }
 
     public void Dispose()

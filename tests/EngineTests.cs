@@ -140,6 +140,13 @@ public sealed class EngineTests
         Assert.Equal(RecoveryRequiredAction.Update, coordinator.Snapshot.RequiredAction);
         Assert.Equal("beta", site.GameFile("CompiledData/b.bin"));
         Assert.Equal(1, RecoveryTransaction.ReadInstalledState(site.Game).ReleaseSequence);
+
+        // A folder where b.bin's backup must go: its original never leaves, so it is kept.
+        Directory.Delete(Path.Combine(site.Game, "Data/c.pak"));
+        Directory.CreateDirectory(Path.Combine(site.Game, ".recovery/backup/CompiledData/b.bin/x"));
+        await flow.RunActionAsync(LauncherFlowAction.UpdateAndVerify);
+        Assert.Equal("restored", coordinator.Snapshot.RollbackResult);
+        Assert.Equal("beta", site.GameFile("CompiledData/b.bin"));
     }
 
     [Fact]

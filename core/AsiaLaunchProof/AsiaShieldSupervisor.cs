@@ -59,6 +59,8 @@ public sealed class AsiaShieldSupervisor : IDisposable
             {
                 if (line.Trim() == "READY")
                 {
+                    // Its later output is dropped, so a full pipe never blocks it mid-game.
+                    _ = process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
                     return true;
                 }
             }

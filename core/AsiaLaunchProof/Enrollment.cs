@@ -29,7 +29,9 @@ public static class EnrollmentPolicy
         {
             return new(true, "kid_rotated");
         }
-        return identity.LastEnrollmentOrigin != sdkAuthority ? new(true, "origin_changed") : new(false, "already_enrolled");
+        // With a receipt of this kid, a failed last attempt was one at a new origin: it is tried again.
+        return identity.LastEnrollmentOrigin != sdkAuthority || !string.IsNullOrEmpty(identity.LastEnrollmentError)
+            ? new(true, "origin_changed") : new(false, "already_enrolled");
     }
 }
 

@@ -64,13 +64,13 @@ public static class RecoveryTransaction
             {
                 applying(i);
                 string target = Path.Combine(root, files[i]);
-                touched.Add(files[i]);
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 if (File.Exists(target))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(BackupPath(root, files[i]))!);
                     File.Move(target, BackupPath(root, files[i]), overwrite: true);
                 }
+                touched.Add(files[i]);
                 File.Move(StagingPath(root, files[i]), target);
             }
             return null;
