@@ -62,7 +62,7 @@ public sealed class LauncherFlow
 
     private async Task VerifyWhenReadyAsync()
     {
-        if (_coordinator.Snapshot.Stage == "Ready" && !_coordinator.IsCurrentSessionVerified && !_coordinator.TryFastVerifyInstalledSession())
+        if (_coordinator.Snapshot.Stage == "Ready" && !_coordinator.TryFastVerifyInstalledSession())
         {
             await RunActionAsync(LauncherFlowAction.VerifyInstalledClient).ConfigureAwait(false);
         }
