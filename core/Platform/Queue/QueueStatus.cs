@@ -14,6 +14,7 @@ public sealed class QueueStatus
 public static class QueueStatusFetcher
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(5) };
+    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
 
     /// <summary>Null on any failure; an empty cluster list is an answer.</summary>
     public static async Task<QueueStatus?> FetchAsync(string url)
@@ -21,7 +22,7 @@ public static class QueueStatusFetcher
         try
         {
             var status = JsonSerializer.Deserialize<QueueStatus>(
-                await Http.GetStringAsync(url).ConfigureAwait(false), new JsonSerializerOptions(JsonSerializerDefaults.Web));
+                await Http.GetStringAsync(url).ConfigureAwait(false), Options);
             return status is { Clusters: not null } ? status : null;
         }
         catch (Exception)

@@ -16,13 +16,8 @@ public static class FlowBootstrap
         var profile = RegionProfile.Current;
         string config = RegionEndpoints.ApplyTo(ConfigText.ReadFileOrEmpty(Path.Combine(launcherDir, "config.ini")), profile);
         string directory = gameDirectory ?? ClientRootLocator.ResolveGameDirectory(launcherDir, profile.FreshInstallDirectoryName);
-        coordinator.Configure(
-            ConfigText.Get(config, "HTTPServer")!,
-            ConfigText.Get(config, "SelfUpdateBase")!,
-            launcherVersion,
-            launcherExePath,
-            directory);
         string server = ConfigText.Get(config, "HTTPServer")!;
+        coordinator.Configure(server, ConfigText.Get(config, "SelfUpdateBase")!, launcherVersion, launcherExePath, directory);
         RecoveryOriginState.Current = new RecoveryOriginState(
             ConfigText.Get(config, "AuthDomain"),
             Uri.TryCreate(server, UriKind.Absolute, out var origin) ? origin.GetLeftPart(UriPartial.Authority) : null);
