@@ -1381,6 +1381,12 @@ namespace Ro3.Launcher
             }
 
             _actionInFlight = true;
+            // A poll stopped by an earlier failure resumes with the next action, so its progress
+            // and the maintenance expiry check reach the window again.
+            if (_pollTimer != null && !_pollTimer.IsEnabled)
+            {
+                _pollTimer.Start();
+            }
             try
             {
                 await action();
@@ -1388,7 +1394,7 @@ namespace Ro3.Launcher
             catch (Exception ex)
             {
                 // A thrown action stops the snapshot poll so it cannot overwrite the error with a
-                // stale stage. Polling only resumes on a later AttachFlow.
+                // stale stage. Polling resumes with the next guarded action or a later AttachFlow.
                 StopPolling();
                 _viewModel.ShowError(Loc.Get("Unknown_Error") + ": " + ex.Message);
             }

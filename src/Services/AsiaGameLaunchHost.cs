@@ -214,11 +214,12 @@ public sealed class AsiaGameLaunchHost : ILauncherFlowHost, ISharedInstanceLockP
 
 		// The server is disposed on every path that does not hand it to LaunchedGameProcess.
 		var server = LaunchProof.CreateServer(out string clientHandle);
+		Process? process = null;
 		try
 		{
 			startInfo.Environment[LaunchProof.PipeHandleEnvVar] = clientHandle;
 			login?.Announce(startInfo);
-			var process = Process.Start(startInfo);
+			process = Process.Start(startInfo);
 			if (process is null)
 			{
 				server.Dispose();
@@ -260,6 +261,7 @@ public sealed class AsiaGameLaunchHost : ILauncherFlowHost, ISharedInstanceLockP
 		{
 			server.Dispose();
 			login?.Dispose();
+			process?.Dispose();
 			throw;
 		}
 	}

@@ -23,6 +23,7 @@ public sealed class GameLaunchHost : ILauncherFlowHost, ISharedInstanceLockProbe
     {
         // Server end of the launch-proof pipe; the game finds its handle via the env var below.
         var proof = LaunchProof.CreateServer(out string handleValue);
+        Process? process = null;
         try
         {
             // A launch token issued for the working directory.
@@ -71,7 +72,7 @@ public sealed class GameLaunchHost : ILauncherFlowHost, ISharedInstanceLockProbe
                     "game_bootstrap_proof_" + originsProofStep.Replace(':', '_'), "{}");
             }
 
-            var process = Process.Start(psi);
+            process = Process.Start(psi);
             if (process == null)
             {
                 proof.Dispose();
@@ -85,7 +86,9 @@ public sealed class GameLaunchHost : ILauncherFlowHost, ISharedInstanceLockProbe
         catch
         {
             proof.Dispose();
-            // Rethrows after releasing the pipe, so the caller still sees the original exception.
+            process?.Dispose();
+            // Rethrows after releasing the pipe and the process handle, so the caller still sees
+            // the original exception.
             throw;
         }
     }

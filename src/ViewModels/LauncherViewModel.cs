@@ -197,11 +197,12 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
     public string PackageText => RecoveryDownloadPresentation.ShowsByteCounter(_stage) && _totalBytes > 0 ? FormatBytes(_downloadedBytes) + " / " + FormatBytes(_totalBytes) : string.Empty;
     /// <summary>
     /// Whole seconds come from long division. For example, 1,000,000,000 bytes left at 50,000,000
-    /// B/s gives 20, shown as "00:00:20". The dash stands in when the speed is zero or nothing is
-    /// left to fetch.
+    /// B/s gives 20, shown as "00:00:20". Whole days count as hours, so two days read "48:00:00".
+    /// The dash stands in when the speed is zero or nothing is left to fetch.
     /// </summary>
     public string EtaText => RecoveryDownloadPresentation.ShowsRemainingTime(_stage) && _bytesPerSecond > 0 && _totalBytes > _downloadedBytes
-        ? TimeSpan.FromSeconds((_totalBytes - _downloadedBytes) / Math.Max(1, _bytesPerSecond)).ToString(@"hh\:mm\:ss", System.Globalization.CultureInfo.InvariantCulture)
+        && TimeSpan.FromSeconds((_totalBytes - _downloadedBytes) / Math.Max(1, _bytesPerSecond)) is var left
+        ? ((long)left.TotalHours).ToString("00", System.Globalization.CultureInfo.InvariantCulture) + left.ToString(@"\:mm\:ss", System.Globalization.CultureInfo.InvariantCulture)
         : "—";
     public string TransferText
     {
