@@ -14,7 +14,12 @@ public enum TrayAction
 /// <summary>Maps the window messages of the tray icon, its menu and the close box to an action.</summary>
 public static class TrayMessageRouter
 {
-    private const int TrayCallback = 0x300;
+    /// <summary>The message the tray icon posts to its window.</summary>
+    public const int TrayCallback = 0x300;
+    /// <summary>Command ids of the tray menu's items.</summary>
+    public const int ReShowCommand = 1537;
+    public const int MinimizeCommand = 1538;
+    public const int QuitCommand = 1539;
     private const int WmCommand = 0x111;
     private const int WmSysCommand = 0x112;
     private const int ScClose = 0xF060;
@@ -36,9 +41,9 @@ public static class TrayMessageRouter
             case WmCommand:
                 return (wParam & 0xFFFF) switch
                 {
-                    1537 => TrayAction.ReShow,
-                    1538 => TrayAction.MinimizeRequest,
-                    1539 => TrayAction.Quit,
+                    ReShowCommand => TrayAction.ReShow,
+                    MinimizeCommand => TrayAction.MinimizeRequest,
+                    QuitCommand => TrayAction.Quit,
                     _ => TrayAction.None,
                 };
             case WmSysCommand:

@@ -197,11 +197,11 @@ public sealed class TrayChrome : IDisposable
         // must stay the same.
         _iconData = new NOTIFYICONDATA
         {
-            cbSize = Marshal.SizeOf(typeof(NOTIFYICONDATA)),
+            cbSize = Marshal.SizeOf<NOTIFYICONDATA>(),
             hWnd = helper.Handle,
             uID = 2049,
             uFlags = NIF_MESSAGE | NIF_ICON | NIF_TIP,
-            uCallbackMessage = 0x300,
+            uCallbackMessage = TrayMessageRouter.TrayCallback,
             hIcon = LoadIcon(IntPtr.Zero, IDI_APPLICATION),
             szTip = Loc.Get("Game_Name")
         };
@@ -218,12 +218,11 @@ public sealed class TrayChrome : IDisposable
 
         try
         {
-            // These command ids must match what TrayMessageRouter maps to re-show, minimize and
-            // quit.
-            AppendMenu(menu, MF_STRING, 1537, Loc.Get("ReShow"));
-            AppendMenu(menu, MF_STRING, 1538, Loc.Get("Minimize"));
+            // The command ids are the ones TrayMessageRouter maps to re-show, minimize and quit.
+            AppendMenu(menu, MF_STRING, TrayMessageRouter.ReShowCommand, Loc.Get("ReShow"));
+            AppendMenu(menu, MF_STRING, TrayMessageRouter.MinimizeCommand, Loc.Get("Minimize"));
             AppendMenu(menu, MF_SEPARATOR, 0, null);
-            AppendMenu(menu, MF_STRING, 1539, Loc.Get("QuitApp"));
+            AppendMenu(menu, MF_STRING, TrayMessageRouter.QuitCommand, Loc.Get("QuitApp"));
 
             GetCursorPos(out var p);
             IntPtr owner = new WindowInteropHelper(_window).Handle;
