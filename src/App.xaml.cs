@@ -78,7 +78,7 @@ namespace Ro3.Launcher
                 if (args[i] == "--selftest")
                 {
                     string marker = args[i + 1];
-                    window.ContentRendered += (a, b) =>
+                    window.ContentRendered += (_, _) =>
                     {
                         try
                         {

@@ -114,18 +114,18 @@ public static class BannerImageCache
 
 	private static byte[]? Download(string url)
 	{
-		using var image = Client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult();
-		if (!image.IsSuccessStatusCode)
+		using var response = Client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult();
+		if (!response.IsSuccessStatusCode)
 		{
 			return null;
 		}
-		var contentLength = image.Content.Headers.ContentLength;
+		var contentLength = response.Content.Headers.ContentLength;
 		if (contentLength is > MaxImageBytes)
 		{
 			return null;
 		}
 
-		using var stream = image.Content.ReadAsStream();
+		using var stream = response.Content.ReadAsStream();
 		using var buffer = new MemoryStream();
 		var chunk = new byte[16 * 1024];
 		int read;

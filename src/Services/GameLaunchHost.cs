@@ -27,7 +27,7 @@ public sealed class GameLaunchHost : ILauncherFlowHost, ISharedInstanceLockProbe
         try
         {
             // A launch token issued for the working directory.
-            string issuedAt = Ro3.Launcher.Platform.LaunchToken.Issue(workingDirectory, DateTimeOffset.UtcNow);
+            string launchToken = LaunchToken.Issue(workingDirectory, DateTimeOffset.UtcNow);
             var psi = new ProcessStartInfo
             {
                 FileName = executablePath,
@@ -39,7 +39,7 @@ public sealed class GameLaunchHost : ILauncherFlowHost, ISharedInstanceLockProbe
             // Both the pipe handle and the token go only to the child's environment, not to its
             // command line.
             psi.Environment[LaunchProof.PipeHandleEnvVar] = handleValue;
-            psi.Environment["RO3_LAUNCH_TOKEN"] = issuedAt;
+            psi.Environment["RO3_LAUNCH_TOKEN"] = launchToken;
 
             // Hand the game the recovery Origins hints, if the current recovery state has any.
             var bootstrapOrigins = RO3.Recovery.Origins.RecoveryOriginState.Current;
@@ -57,13 +57,12 @@ public sealed class GameLaunchHost : ILauncherFlowHost, ISharedInstanceLockProbe
                 LauncherEventSink.TrackEvent(bootstrapOrigins.GameHostsNote, "{}");
             }
 
-            string? originsProofNote;
             string originsProofStep = RO3.Recovery.Origins.BootstrapOriginsProof.Apply(
                 psi.Environment,
                 bootstrapOrigins,
                 RO3.Recovery.Origins.BootstrapOriginsProof.DefaultRoot(ProofAppFolder),
                 DateTimeOffset.UtcNow,
-                out originsProofNote);
+                out string? originsProofNote);
             // "none" means no proof was applied; colons in the step name become underscores in the
             // event name.
             if (originsProofStep != "none")

@@ -65,10 +65,10 @@ public static class Loc
 
         try
         {
-            string override_path = System.IO.Path.Combine(Platform.LauncherEnvironment.BaseDirectory, "Assets", "loc", code + ".json");
-            if (File.Exists(override_path))
+            string overridePath = Path.Combine(Platform.LauncherEnvironment.BaseDirectory, "Assets", "loc", code + ".json");
+            if (File.Exists(overridePath))
             {
-                string json = File.ReadAllText(override_path);
+                string json = File.ReadAllText(overridePath);
                 var overrideDict = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
                 if (overrideDict != null)
                 {
