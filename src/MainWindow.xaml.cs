@@ -148,7 +148,7 @@ namespace Ro3.Launcher
                 // read.
                 System.IO.File.Replace(staging, configPath, null);
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 // Non-fatal — the next launch retries; the prior host is still reachable.
             }
@@ -260,7 +260,7 @@ namespace Ro3.Launcher
             }
         }
 
-        public async System.Threading.Tasks.Task StartEngineAsync()
+        public async Task StartEngineAsync()
         {
             // Notices are local app state too: a cold cache must still show the curated
             // headlines on a first launch that cannot reach the publisher yet.
@@ -342,7 +342,7 @@ namespace Ro3.Launcher
                 var flow = new LauncherFlow(
                     bootstrapResult.Coordinator,
                     RegionProfile.Current.IsAsia
-                        ? (ILauncherFlowHost)new AsiaGameLaunchHost(loginProof, EnterResidentMode)
+                        ? new AsiaGameLaunchHost(loginProof, EnterResidentMode)
                         : new GameLaunchHost(),
                     bootstrapResult.GameDirectory);
 
@@ -1171,7 +1171,7 @@ namespace Ro3.Launcher
             // Asks DWM for rounded corners on the borderless window. The return value is ignored,
             // so systems without attribute 33 just keep square corners.
             int preference = 2; // DWMWCP_ROUND
-            DwmSetWindowAttribute(hwnd, 33, ref preference, Marshal.SizeOf(typeof(int)));
+            DwmSetWindowAttribute(hwnd, 33, ref preference, sizeof(int));
         }
 
         /// <summary>
@@ -1183,7 +1183,7 @@ namespace Ro3.Launcher
         {
             if (msg == WmSizing)
             {
-                var rect = (Win32Rect)Marshal.PtrToStructure(lParam, typeof(Win32Rect))!;
+                var rect = Marshal.PtrToStructure<Win32Rect>(lParam);
                 int width = rect.Right - rect.Left;
                 int height = rect.Bottom - rect.Top;
                 int edge = wParam.ToInt32();
@@ -1223,11 +1223,11 @@ namespace Ro3.Launcher
             {
                 // If the monitor lookup fails, handled stays false and the default maximize
                 // geometry applies.
-                var info = (MinMaxInfo)Marshal.PtrToStructure(lParam, typeof(MinMaxInfo))!;
+                var info = Marshal.PtrToStructure<MinMaxInfo>(lParam);
                 IntPtr monitor = MonitorFromWindow(hwnd, 2u); // MONITOR_DEFAULTTONEAREST
                 if (monitor != IntPtr.Zero)
                 {
-                    var monitorInfo = new MonitorInfo { Size = Marshal.SizeOf(typeof(MonitorInfo)) };
+                    var monitorInfo = new MonitorInfo { Size = Marshal.SizeOf<MonitorInfo>() };
                     if (GetMonitorInfo(monitor, ref monitorInfo))
                     {
                         // The work area trim keeps the taskbar visible when maximized.

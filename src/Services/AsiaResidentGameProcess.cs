@@ -66,7 +66,7 @@ public sealed class AsiaResidentGameProcess : ILaunchedGameProcess, IDisposable
 		return true;
 	}
 
-	private async System.Threading.Tasks.Task ObserveAsync(Action exit)
+	private async Task ObserveAsync(Action exit)
 	{
 		try
 		{
@@ -79,7 +79,7 @@ public sealed class AsiaResidentGameProcess : ILaunchedGameProcess, IDisposable
 			}
 			// Without a shield, residency ends when either the client exits or the
 			// login-proof session completes.
-			await System.Threading.Tasks.Task
+			await Task
 				.WhenAny(_process.WaitForExitAsync(), _session.Completion)
 				.ConfigureAwait(false);
 		}

@@ -25,9 +25,9 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
     private bool _hasCurrentFile;
     private bool _sessionVerified;
     private QueueStatus? _queueStatus;
-    private System.Collections.Generic.IReadOnlyList<NoticeCard>? _notices;
+    private IReadOnlyList<NoticeCard>? _notices;
     private IReadOnlyList<LanguageItem>? _languageItems;
-    private System.Collections.Generic.IReadOnlyList<BannerCard>? _banners;
+    private IReadOnlyList<BannerCard>? _banners;
     private string? _bannerSignature;
     // The operator-maintained feed. The baked copy stands by for an absent or damaged
     // file, so the notice surface can never come up empty.
@@ -35,8 +35,8 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
     /// <summary>
     /// Control characters give the signature unambiguous field and record boundaries.
     /// </summary>
-    private static readonly string BannerFieldSeparator = ((char)0x1F).ToString(System.Globalization.CultureInfo.InvariantCulture);
-    private static readonly string BannerRecordSeparator = ((char)0x1E).ToString(System.Globalization.CultureInfo.InvariantCulture);
+    private const string BannerFieldSeparator = "\u001F";
+    private const string BannerRecordSeparator = "\u001E";
     private NoticesFeed _noticesFeed = NoticesProvider.Load(BakedNotices);
 
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -93,7 +93,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
         var entry = ErrorHelp.Localize(ErrorHelp.For(error), LocalizedOrNull);
         ErrorHelpTitle = entry.Title;
         ErrorHelpCause = entry.Cause;
-        var steps = new System.Collections.Generic.List<string>(entry.Steps.Count);
+        var steps = new List<string>(entry.Steps.Count);
         for (var i = 0; i < entry.Steps.Count; i++)
         {
             // Steps are numbered from 1 with invariant digits, e.g. "1.  " followed by the first
@@ -105,7 +105,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
         var prefix = Loc.Get("Error") + ": ";
         // Strips the same localized "Error: " prefix that Update puts on the failure text, so the
         // code line shows the bare engine code. A message without that prefix is shown whole.
-        if (code.StartsWith(prefix, System.StringComparison.Ordinal))
+        if (code.StartsWith(prefix, StringComparison.Ordinal))
         {
             code = code.Substring(prefix.Length);
         }
@@ -118,12 +118,12 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
     private static string? LocalizedOrNull(string key)
     {
         var value = Loc.Get(key);
-        return string.Equals(value, key, System.StringComparison.Ordinal) ? null : value;
+        return string.Equals(value, key, StringComparison.Ordinal) ? null : value;
     }
 
     public string? ErrorHelpTitle { get; private set; }
     public string? ErrorHelpCause { get; private set; }
-    public System.Collections.Generic.IReadOnlyList<string>? ErrorHelpSteps { get; private set; }
+    public IReadOnlyList<string>? ErrorHelpSteps { get; private set; }
     public string? ErrorHelpCode { get; private set; }
 
     /// <summary>
@@ -236,7 +236,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
     /// </summary>
     public bool PrimaryActionIconFilled => PrimaryActionIcon == "IconPlay";
     public bool PrimaryActionHasIcon => PrimaryActionIcon is not null;
-    public double PrimaryActionFontSize { get; private set; } = Platform.ShellRegionPolicy.PrimaryActionLabelFontSize(maintenance: false);
+    public double PrimaryActionFontSize { get; private set; } = ShellRegionPolicy.PrimaryActionLabelFontSize(maintenance: false);
     public bool PrimaryActionVisible { get; private set; }
     public bool PrimaryActionEnabled { get; private set; }
     /// <summary>
@@ -281,7 +281,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
             if (_languageItems is null)
             {
                 var current = Language;
-                var items = new System.Collections.Generic.List<LanguageItem>();
+                var items = new List<LanguageItem>();
                 foreach (var name in ShellRegionPolicy.LanguageDisplayNames)
                 {
                     items.Add(new LanguageItem(name, ShellRegionPolicy.LanguageBadge(name), string.Equals(name, current, StringComparison.Ordinal)));
@@ -321,7 +321,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
             // Cards follow the operator's titles and notes, in the client's chosen language.
             if (_notices is null)
             {
-                var cards = new System.Collections.Generic.List<NoticeCard>();
+                var cards = new List<NoticeCard>();
                 foreach (var notice in _noticesFeed.Resolve(Loc.Language))
                 {
                     cards.Add(new NoticeCard(notice));
@@ -350,7 +350,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
     /// </summary>
     private void RebuildBanners()
     {
-        var cards = new System.Collections.Generic.List<BannerCard>();
+        var cards = new List<BannerCard>();
         foreach (var banner in _noticesFeed.Banners)
         {
             cards.Add(new BannerCard(banner));
@@ -359,7 +359,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
         _bannerSignature = BannerSignature(_noticesFeed.Banners);
     }
 
-    private static string BannerSignature(System.Collections.Generic.IReadOnlyList<BannerEntry> banners)
+    private static string BannerSignature(IReadOnlyList<BannerEntry> banners)
     {
         var sb = new System.Text.StringBuilder();
         foreach (var banner in banners)
@@ -477,12 +477,12 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
         {
             return;
         }
-        if (System.Array.IndexOf(InstallActiveStages, stage) >= 0)
+        if (Array.IndexOf(InstallActiveStages, stage) >= 0)
         {
             SetSteps("Active", "Pending", "Pending");
             return;
         }
-        if (System.Array.IndexOf(VerifyActiveStages, stage) >= 0)
+        if (Array.IndexOf(VerifyActiveStages, stage) >= 0)
         {
             SetSteps("Complete", "Active", "Pending");
             return;
@@ -543,7 +543,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
         }
         // The larger maintenance font applies only when the gate overrides the label, in step with
         // MaintenanceLabelVisible.
-        PrimaryActionFontSize = Platform.ShellRegionPolicy.PrimaryActionLabelFontSize(maintenance: gate.LabelOverride is not null);
+        PrimaryActionFontSize = ShellRegionPolicy.PrimaryActionLabelFontSize(maintenance: gate.LabelOverride is not null);
         MaintenanceLabelVisible = gate.LabelOverride is not null;
         if (MaintenanceLabelVisible)
         {
@@ -570,13 +570,13 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
         foreach (var phase in EnginePhases)
         {
             var separator = phase + ": ";
-            if (text.StartsWith(separator, System.StringComparison.Ordinal))
+            if (text.StartsWith(separator, StringComparison.Ordinal))
             {
                 var key = "Phase_" + phase;
                 var localized = Loc.Get(key);
                 // A phase with no catalogue entry keeps its English name, and only the first
                 // matching phase is rewritten.
-                var label = string.Equals(localized, key, System.StringComparison.Ordinal) ? phase : localized;
+                var label = string.Equals(localized, key, StringComparison.Ordinal) ? phase : localized;
                 return label + ": " + text.Substring(separator.Length);
             }
         }
